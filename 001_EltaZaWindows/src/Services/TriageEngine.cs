@@ -85,7 +85,7 @@ public sealed class TriageEngine
                     // rules as an ordinary file.
                     if (RecycleBinInterop.MoveToRecycleBin(sourcePath))
                     {
-                        var action = TriageAction.Create(sourcePath, null, fileName, FileCategory.Trash, $"Moved duplicate copy to Recycle Bin (matches {Path.GetFileName(originalPath)}).");
+                        var action = TriageAction.Create(sourcePath, null, fileName, FileCategory.Duplicate, $"Moved duplicate copy to Recycle Bin (matches {Path.GetFileName(originalPath)}).");
                         Record(action, "Duplicate Cleaned", $"{fileName} moved to Recycle Bin.");
                         return action;
                     }
@@ -246,7 +246,7 @@ string newName = extractedTitle ?? fileName;
 
         var action = TriageAction.Create(
          sourcePath, target, fileName,
-     category == PDFCategory.Invoice ? FileCategory.Receipts : FileCategory.Document,
+     category == PDFCategory.Invoice ? FileCategory.Invoice : FileCategory.Document,
     $"Auto-filed to Documents/{folderName} as {Path.GetFileName(target)}");
      Record(action, $"{category.DisplayName()} Filed", $"Saved to Documents/{folderName}");
    return action;

@@ -197,7 +197,7 @@ public partial class FloatingClothOverlayWindow : Window
         var localPoints = _physics.LocalPoints;
         // Draws nothing until the physics reports the full grid of points, because later indexing
         // assumes it.
-        if (localPoints.Count != HangingClothController.PointCount) return;
+        if (localPoints.Count != ClothGrid.VertexCount) return;
 
         // Physics coordinates cover WindowSizeDip; this offset centres them in the 440 DIP
         // overlay.
@@ -258,15 +258,15 @@ public partial class FloatingClothOverlayWindow : Window
             var bitmapWidth = (float)_bitmap.Width;
             var bitmapHeight = (float)_bitmap.Height;
 
-            for (int row = 0; row < HangingClothController.Rows; row++)
+            for (int row = 0; row < ClothGrid.Rows; row++)
             {
                 // UVs are given in bitmap pixels, not 0..1, because the shader samples the bitmap
                 // in its own pixel space.
-                var v = (float)row / (HangingClothController.Rows - 1) * bitmapHeight;
-                for (int col = 0; col < HangingClothController.Columns; col++)
+                var v = (float)row / (ClothGrid.Rows - 1) * bitmapHeight;
+                for (int col = 0; col < ClothGrid.Cols; col++)
                 {
-                    var u = (float)col / (HangingClothController.Columns - 1) * bitmapWidth;
-                    uvs[row * HangingClothController.Columns + col] = new SKPoint(u, v);
+                    var u = (float)col / (ClothGrid.Cols - 1) * bitmapWidth;
+                    uvs[row * ClothGrid.Cols + col] = new SKPoint(u, v);
                 }
             }
 
@@ -288,7 +288,7 @@ public partial class FloatingClothOverlayWindow : Window
         var hookCenter = new SKPoint(strapLift, strapLift);
         var leftShoulder = pts[0];
         // The shoulders are the two ends of the top row.
-        var rightShoulder = pts[HangingClothController.Columns - 1];
+        var rightShoulder = pts[ClothGrid.Cols - 1];
         var shoulderMid = new SKPoint((leftShoulder.X + rightShoulder.X) / 2f, (leftShoulder.Y + rightShoulder.Y) / 2f);
         var bend = new SKPoint((shoulderMid.X + hookCenter.X) / 2f, (shoulderMid.Y + hookCenter.Y) / 2f);
 
@@ -368,14 +368,14 @@ public partial class FloatingClothOverlayWindow : Window
     {
         var path = new SKPath();
         path.MoveTo(pts[0]);
-        for (int col = 1; col < HangingClothController.Columns; col++)
+        for (int col = 1; col < ClothGrid.Cols; col++)
             path.LineTo(pts[col]);
-        for (int row = 1; row < HangingClothController.Rows; row++)
-            path.LineTo(pts[row * HangingClothController.Columns + HangingClothController.Columns - 1]);
-        for (int col = HangingClothController.Columns - 2; col >= 0; col--)
-            path.LineTo(pts[(HangingClothController.Rows - 1) * HangingClothController.Columns + col]);
-        for (int row = HangingClothController.Rows - 2; row >= 1; row--)
-            path.LineTo(pts[row * HangingClothController.Columns]);
+        for (int row = 1; row < ClothGrid.Rows; row++)
+            path.LineTo(pts[row * ClothGrid.Cols + ClothGrid.Cols - 1]);
+        for (int col = ClothGrid.Cols - 2; col >= 0; col--)
+            path.LineTo(pts[(ClothGrid.Rows - 1) * ClothGrid.Cols + col]);
+        for (int row = ClothGrid.Rows - 2; row >= 1; row--)
+            path.LineTo(pts[row * ClothGrid.Cols]);
         path.Close();
         return path;
     }

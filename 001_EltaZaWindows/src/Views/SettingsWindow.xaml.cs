@@ -54,6 +54,7 @@ public partial class SettingsWindow : Window
         SidebarPanes.ItemsSource = AllPaneTitles;
         SidebarPanes.SelectedIndex = 0;
         LoadFromSettings();
+        LblAboutVersion.Text = "EltaZa v" + UpdateReceiverService.CurrentVersionDisplay;
     }
 
     private void LoadFromSettings()
@@ -75,7 +76,7 @@ public partial class SettingsWindow : Window
         ChkCopyScreenshots.IsChecked = s.AutoCopyLastImageToClipboard;
         ChkRenamePhotos.IsChecked = s.RenamePhotos;
         // The enum's numeric values are taken as item positions in CmbMagicDateFormat, so the enum
-        // order and the three XAML items must stay in step.
+        // order and the five XAML items must stay in step.
         CmbMagicDateFormat.SelectedIndex = (int)s.PowerRenameDateFormat;
 
         CmbSchedule.SelectedIndex = s.ScheduledCleanFrequency.ToLowerInvariant() switch

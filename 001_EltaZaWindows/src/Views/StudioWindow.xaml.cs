@@ -269,10 +269,10 @@ namespace EltaZa.Windows.Views
             // The order of the items in the case combo box must match these indices.
             _magicEngine.CaseMode = CmbCaseMode.SelectedIndex switch
             {
-                1 => PowerRenameCaseMode.Lower,
-                2 => PowerRenameCaseMode.Upper,
-                3 => PowerRenameCaseMode.Title,
-                _ => PowerRenameCaseMode.None
+                1 => PowerRenameCaseMode.Lowercase,
+                2 => PowerRenameCaseMode.Uppercase,
+                3 => PowerRenameCaseMode.TitleCase,
+                _ => PowerRenameCaseMode.Keep
             };
 
             var previews = _magicEngine.BuildPreviews(_loadedFiles);
@@ -379,7 +379,7 @@ namespace EltaZa.Windows.Views
             int count = 0;
             foreach (var file in _loadedFiles)
             {
-                var (success, _) = MetadataModifier.Shared.UpdateFileCreationDateFromFilename(file);
+                var (success, _, _) = MetadataModifier.Shared.UpdateFileCreationDateFromFilename(file);
                 if (success) count++;
             }
             RefreshMetadataGrid();
@@ -482,14 +482,14 @@ namespace EltaZa.Windows.Views
             // index means JPEG.
             var format = CmbConvertFormat.SelectedIndex switch
             {
-                1 => TargetImageFormat.PNG,
-                2 => TargetImageFormat.BMP,
-                3 => TargetImageFormat.TIFF,
-                4 => TargetImageFormat.GIF,
-                5 => TargetImageFormat.HEIC_Compatible_JPEG,
-                6 => TargetImageFormat.WebP_Compatible_PNG,
-                7 => TargetImageFormat.AVIF_Compatible_JPEG,
-                _ => TargetImageFormat.JPEG
+                1 => TargetImageFormat.Png,
+                2 => TargetImageFormat.Bmp,
+                3 => TargetImageFormat.Tiff,
+                4 => TargetImageFormat.Gif,
+                5 => TargetImageFormat.Jpg,
+                6 => TargetImageFormat.Png,
+                7 => TargetImageFormat.Jpg,
+                _ => TargetImageFormat.Jpg
             };
 
             var result = BatchConverterService.Shared.ConvertBatch(_loadedFiles, format);

@@ -334,7 +334,7 @@ public partial class TrayFlyoutWindow : Window
                 foreach (var path in dialog.FileNames)
                 {
                     // Each file is handled on its own; failures only lower the count shown.
-                    var (ok, _) = MetadataModifier.Shared.UpdateFileCreationDateFromFilename(path);
+                    var (ok, _, _) = MetadataModifier.Shared.UpdateFileCreationDateFromFilename(path);
                     if (ok) count++;
                 }
                 MessageBox.Show($"Synced creation/modified dates on {count} of {dialog.FileNames.Length} file(s).", "Sync Creation Date", MessageBoxButton.OK, MessageBoxImage.Information);

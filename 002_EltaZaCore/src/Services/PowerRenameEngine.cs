@@ -4,9 +4,6 @@ using System.Text.RegularExpressions;
 
 namespace EltaZa.Core.Services;
 
-public enum PowerRenameMode { FindReplace, Format }
-public enum PowerRenameCaseMode { AsProposed, Lowercase, Uppercase, TitleCase }
-
 /// <summary>
 /// Magic Rename rules engine: builds rename previews with counters and duplicate detection,
 /// and executes them with undo/redo support.
@@ -22,7 +19,7 @@ public sealed class PowerRenameEngine
 	public int CounterDigits { get; set; } = 3;
 	public bool RemoveNumbers { get; set; }
 	public bool RemoveSymbols { get; set; }
-	public PowerRenameCaseMode CaseMode { get; set; } = PowerRenameCaseMode.AsProposed;
+	public PowerRenameCaseMode CaseMode { get; set; } = PowerRenameCaseMode.Keep;
 	public bool CountOnlyDuplicates { get; set; }
 
 	public List<PowerRenamePreviewItem> BuildPreviews(IReadOnlyList<string> filePaths)
@@ -39,7 +36,7 @@ public sealed class PowerRenameEngine
 			string stem = Path.GetFileNameWithoutExtension(path);
 
 			string proposed;
-			if (Mode == PowerRenameMode.FindReplace)
+			if (Mode == PowerRenameMode.Replace)
 			{
 				if (string.IsNullOrEmpty(FindText))
 					proposed = stem;
@@ -72,7 +69,9 @@ public sealed class PowerRenameEngine
 					.Replace("{creation}", creationDate.ToString(datePat, CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
 					.Replace("{name}", stem, StringComparison.OrdinalIgnoreCase)
 					.Replace("{counter}", counterString, StringComparison.OrdinalIgnoreCase)
-					.Replace("{count}", totalCount.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase);
+					.Replace("{count}", totalCount.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
+					.Replace("{ext}", ext.TrimStart('.'), StringComparison.OrdinalIgnoreCase)
+					.Replace("{folder}", Path.GetFileName(Path.GetDirectoryName(path)) ?? string.Empty, StringComparison.OrdinalIgnoreCase);
 			}
 
 			if (RemoveNumbers) proposed = Regex.Replace(proposed, @"\d+", string.Empty);
@@ -160,14 +159,14 @@ public sealed class PowerRenameEngine
 		if (operations.Count > 0)
 		{
 			ExplorerUndoRedoManager.Shared.Record(
-				actionName: $"Magic Rename ({operations.Count} items)",
-				undoAction: () =>
+				title: $"Magic Rename ({operations.Count} items)",
+				undo: () =>
 				{
 					foreach (var (src, dest) in ((IEnumerable<(string, string)>)operations).Reverse())
 						if (File.Exists(dest) && !File.Exists(src))
 							File.Move(dest, src);
 				},
-				redoAction: () =>
+				redo: () =>
 				{
 					foreach (var (src, dest) in operations)
 						if (File.Exists(src) && !File.Exists(dest))

@@ -13,7 +13,7 @@ public sealed class UpdateReceiverService
     public const string CurrentVersionDisplay = "0.5.0-alpha";
     public const string CurrentNumericVersion = "0.5.0";
 
-    public const string ManifestUrl = "https://downloads.example/version.json";
+    public static string ManifestUrl { get; set; } = "https://downloads.example/version.json";
 
     private static readonly HttpClient Http = new()
     {
