@@ -237,8 +237,8 @@ public partial class SettingsWindow : Window
     private void OnTextLimitChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
         if (_loading) return;
-        // Mirrors the slider's 10–2000 range so the stored letter limit stays inside it.
-        var value = Math.Clamp((int)Math.Round(e.NewValue), 10, 2000);
+        // Mirrors the slider's 10–200 range, inside the 5..200 that AppSettings stores.
+        var value = Math.Clamp((int)Math.Round(e.NewValue), 10, 200);
         AppSettings.Shared.RackCopiedTextMaxLetters = value;
         LblTextLimit.Text = $"{value} chars";
     }
