@@ -136,6 +136,14 @@ public class PowerRenameRuleTests
     }
 
     [Fact]
+    public void CountOnlyDuplicates_NumbersUnderACaseMode()
+    {
+        var engine = new PowerRenameEngine { FormatPattern = "Shot_{counter}", CountOnlyDuplicates = true, CounterDigits = 2, CaseMode = PowerRenameCaseMode.Lowercase };
+        var names = engine.BuildPreviews(Files("a.png", "b.png", "c.jpg")).Select(p => p.ProposedName);
+        Assert.Equal(new[] { "shot_01.png", "shot_02.png", "shot.jpg" }, names);
+    }
+
+    [Fact]
     public void FindReplace_HonoursMatchCase()
     {
         var files = Files("Holiday holiday.txt");
@@ -183,6 +191,17 @@ public class PowerRenameRuleTests
         var engine = new PowerRenameEngine { Mode = PowerRenameMode.Replace, FindText = "a", ReplaceText = "b" };
         Assert.Equal(0, engine.Execute(engine.BuildPreviews(files)));
         Assert.True(File.Exists(files[0]));
+    }
+
+    [Fact]
+    public void Execute_SkipsAFileThatCannotMoveAndKeepsEarlierRenamesUndoable()
+    {
+        // The second name doubles past the 255-byte limit of a file name, so its move fails.
+        var files = Files("a.txt", new string('b', 130) + ".txt");
+        var engine = new PowerRenameEngine { FormatPattern = "{name}{name}" };
+        Assert.Equal(1, engine.Execute(engine.BuildPreviews(files)));
+        ExplorerUndoRedoManager.Shared.PerformUndo();
+        Assert.All(files, f => Assert.True(File.Exists(f)));
     }
 }
 
@@ -410,6 +429,15 @@ public class UpdateRuleTests
         var result = await UpdateReceiverService.Shared.CheckForUpdatesAsync();
         Assert.False(result.UpdateAvailable);
         Assert.Equal("Up to date (v0.5.0-alpha)", result.StatusMessage);
+    }
+
+    [Fact]
+    public async Task DownloadAndApply_TakesTheExecutableOnlyFromTheUpdateServer()
+    {
+        UpdateReceiverService.ManifestUrl = "http://127.0.0.1:9/version.json";
+        var (success, message) = await UpdateReceiverService.Shared.DownloadAndApplyWindowsUpdateAsync("http://127.0.0.2:9/EltaZa.exe");
+        Assert.False(success);
+        Assert.Equal("Update download is not from the update server.", message);
     }
 
     [Fact]

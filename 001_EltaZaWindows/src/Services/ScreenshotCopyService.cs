@@ -279,13 +279,14 @@ public sealed class ScreenshotCopyService
                 // Note the post-write sequence number so the resulting clipboard event is
                 // not re-processed as a copy and duplicated on the Rack.
                 _lastClipboardSeq = Win32Interop.GetClipboardSequenceNumber();
-
-                PhotoRackManager.Shared.AddPhotoFromFile(filePath, true);
             }
             catch
             {
                 // Fall through — never throw out of the screenshot handler.
             }
+
+            // The screenshot hangs on the Rack even when the clipboard was busy.
+            PhotoRackManager.Shared.AddPhotoFromFile(filePath, true);
         });
     }
 }

@@ -266,7 +266,13 @@ string newName = extractedTitle ?? fileName;
   foreach (string folder in folderPaths)
         {
     if (!Directory.Exists(folder)) continue;
+    // As in ProcessFile, files directly in Desktop, Pictures or Screenshots are not media drop-offs.
+    bool isAlreadyInRoot = new[] { KnownFolders.Desktop, KnownFolders.Pictures, KnownFolders.Screenshots }
+        .Any(root => string.Equals(Path.GetFullPath(folder), Path.GetFullPath(root), StringComparison.OrdinalIgnoreCase));
 
+    // A folder that can't be read is left out of the preview.
+    try
+    {
      foreach (string filePath in Directory.EnumerateFiles(folder, "*", SearchOption.TopDirectoryOnly))
     {
    string fileName = Path.GetFileName(filePath);
@@ -274,14 +280,21 @@ string newName = extractedTitle ?? fileName;
 
       if (fileName.StartsWith('.')) continue;
 
-          // Match settings just like ProcessFile
-     if (ImageExtensions.Contains(ext) && settings.AutoSortMedia)
+          // Match settings just like ProcessFile, where an enabled custom rule overrides the rest
+     var rule = settings.CustomRules.FirstOrDefault(r => r.IsEnabled && string.Equals(r.FileExtension, ext, StringComparison.OrdinalIgnoreCase));
+     if (rule != null)
+     {
+         matches.Add(new DryRunMatch(filePath, fileName, rule.Name, rule.DestinationPath));
+         continue;
+     }
+
+     if (ImageExtensions.Contains(ext) && settings.AutoSortMedia && !isAlreadyInRoot)
        {
      matches.Add(new DryRunMatch(filePath, fileName, "Image", Path.Combine("Pictures", "Downloaded Images")));
         continue;
  }
 
-if (VideoExtensions.Contains(ext) && settings.AutoSortMedia)
+if (VideoExtensions.Contains(ext) && settings.AutoSortMedia && !isAlreadyInRoot)
      {
       matches.Add(new DryRunMatch(filePath, fileName, "Video", Path.Combine("Videos", "Downloaded Videos")));
      continue;
@@ -300,6 +313,8 @@ continue;
               continue;
    }
      }
+    }
+    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
      }
         return matches;
     }
@@ -404,8 +419,9 @@ string docsDir = Path.Combine(KnownFolders.Pictures, "Downloaded Images");
 
         lock (_lock)
         {
-  // Clearing also drops files queued after the copy was taken, so those files are neither moved
-  // nor ignored by this prompt.
+  // Files queued while the dialog was open are taken too, so the answer covers the whole burst
+  // before the queue is cleared.
+  queueCopy = new List<string>(_pendingBurstQueue);
   _pendingBurstQueue.Clear();
             _isBurstDialogShowing = false;
 

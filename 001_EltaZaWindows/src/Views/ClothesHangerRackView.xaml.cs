@@ -98,11 +98,11 @@ public partial class ClothesHangerRackView : UserControl
                 // Internal horizontal reorder
                 Win32Interop.GetCursorPos(out var pt);
                 const double itemWidth = 96.0;
-                // The 96 matches one garment slot: an 88-wide Grid plus a 4 margin on each side. A
-                // drop 200 pixels right of the press gives 200 / 96 ≈ 2.08, which rounds to 2
-                // slots right. A drop 40 pixels left gives −0.42, which rounds to 0, so nothing
-                // moves.
-                int steps = (int)Math.Round((pt.X - _dragStartScreenX) / itemWidth);
+                // The 96 matches one garment slot: an 88-wide Grid plus a 4 margin on each side,
+                // scaled to device pixels like the cursor. At 100% a drop 200 pixels right of the
+                // press gives 200 / 96 ≈ 2.08, which rounds to 2 slots right. A drop 40 pixels left
+                // gives −0.42, which rounds to 0, so nothing moves.
+                int steps = (int)Math.Round((pt.X - _dragStartScreenX) / (itemWidth * VisualTreeHelper.GetDpi(this).DpiScaleX));
                 if (steps != 0)
                 {
                     PhotoRackManager.Shared.MoveItem(rackIds[0], steps);
@@ -349,15 +349,16 @@ public partial class ClothesHangerRackView : UserControl
             // an external file drop.
             data.SetData("EltaZaRackIds", items.Select(i => i.Id).ToArray());
 
-            // Text or a bitmap is attached only for a single-file drag. CopiedText takes priority
-            // over the image.
+            // Text or a bitmap is attached only for a single-file drag, from the item that owns
+            // that file. CopiedText takes priority over the image.
             if (paths.Count == 1)
             {
-                if (items[0].CopiedText != null)
+                var single = items.First(i => i.FilePath == paths[0]);
+                if (single.CopiedText != null)
                 {
-                    data.SetText(items[0].CopiedText);
+                    data.SetText(single.CopiedText);
                 }
-                else if (items[0].Thumbnail != null)
+                else if (single.Thumbnail != null)
                 {
                     try
                     {
@@ -473,7 +474,10 @@ public partial class ClothesHangerRackView : UserControl
                 Clipboard.SetImage(image);
                 ShowTransientFeedback("Copied image to clipboard ✓");
             }
-            catch { }
+            catch (Exception ex)
+            {
+                ShowTransientFeedback($"Copy failed: {ex.Message}");
+            }
             return;
         }
 

@@ -75,10 +75,12 @@ public partial class QuickPreviewWindow : Window
             }
         }
 
-        // Reached for other extensions and after load failures. FileInfo.Length throws if the file
-        // no longer exists.
+        // Reached for other extensions and after load failures, including a file that no longer
+        // exists, whose size cannot be read.
         var fileInfo = new FileInfo(filePath);
-        FallbackInfo.Text = $"{Path.GetFileName(filePath)}\nSize: {fileInfo.Length:N0} bytes\nModified: {fileInfo.LastWriteTime:yyyy-MM-dd HH:mm:ss}";
+        FallbackInfo.Text = fileInfo.Exists
+            ? $"{Path.GetFileName(filePath)}\nSize: {fileInfo.Length:N0} bytes\nModified: {fileInfo.LastWriteTime:yyyy-MM-dd HH:mm:ss}"
+            : $"{Path.GetFileName(filePath)}\nThe file no longer exists.";
         FallbackInfo.Visibility = Visibility.Visible;
     }
 

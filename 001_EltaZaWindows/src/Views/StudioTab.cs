@@ -8,5 +8,7 @@ public enum StudioTab
     MagicRename,
     Metadata,
     Takeout,
-    Converter
+    Converter,
+    /// <summary>No tab of its own: a new Studio opens on Magic Rename, an open one keeps its tab.</summary>
+    Current
 }

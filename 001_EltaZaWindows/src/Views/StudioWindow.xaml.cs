@@ -215,11 +215,11 @@ namespace EltaZa.Windows.Views
         private void OnClearFilesClick(object sender, RoutedEventArgs e)
         {
             _loadedFiles.Clear();
-            // The Takeout list is cleared here, but RefreshAllViews rescans the last folder when
-            // it still exists and may fill it again; the grid is blanked after that refresh.
-            _takeoutMatches.Clear();
             LoadedSummaryText.Text = "0 files loaded — drag files from Windows Explorer anywhere onto this window.";
             RefreshAllViews();
+            // RefreshAllViews rescans the last folder when it still exists, so the Takeout list is
+            // cleared after it, together with the grid, and a fix needs a new scan.
+            _takeoutMatches.Clear();
             TakeoutGrid.ItemsSource = null;
         }
 

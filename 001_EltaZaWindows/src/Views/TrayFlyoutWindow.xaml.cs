@@ -255,7 +255,7 @@ public partial class TrayFlyoutWindow : Window
     private void OnOpenStudioClick(object sender, RoutedEventArgs e)
     {
         if (BtnPinPopover.IsChecked != true) Hide();
-        OpenStudioRequested?.Invoke(StudioTab.MagicRename);
+        OpenStudioRequested?.Invoke(StudioTab.Current);
     }
 
     private void OnOpenMagicRenameClick(object sender, RoutedEventArgs e)
@@ -280,12 +280,21 @@ public partial class TrayFlyoutWindow : Window
 
         foreach (var folder in folders)
         {
-            // Only top-level files are scanned; a file counts when ProcessFile returns non-null.
-            foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.TopDirectoryOnly))
+            // Only top-level files are scanned; a file counts when ProcessFile returns non-null. A
+            // folder that can't be read, or a file still locked by its writer, is skipped.
+            try
             {
-                if (TriageEngine.Shared.ProcessFile(file) != null)
-                    totalProcessed++;
+                foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.TopDirectoryOnly))
+                {
+                    try
+                    {
+                        if (TriageEngine.Shared.ProcessFile(file) != null)
+                            totalProcessed++;
+                    }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+                }
             }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
 
         RefreshHistory();

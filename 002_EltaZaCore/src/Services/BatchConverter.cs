@@ -75,7 +75,7 @@ namespace EltaZa.Core.Services
 
             // Without an output directory the result goes next to the source, and to the
             // application folder only if the source path has no directory part.
-            string dir = outputDirectory ?? Path.GetDirectoryName(sourcePath) ?? AppContext.BaseDirectory;
+            string dir = outputDirectory ?? (Path.GetDirectoryName(sourcePath) is { Length: > 0 } sourceDir ? sourceDir : AppContext.BaseDirectory);
             Directory.CreateDirectory(dir);
 
             string baseName = Path.GetFileNameWithoutExtension(sourcePath);
@@ -155,7 +155,7 @@ namespace EltaZa.Core.Services
         /// </summary>
         public string ConvertDataFile(string sourcePath, string targetExt, string? outputDirectory = null)
         {
-            string dir = outputDirectory ?? Path.GetDirectoryName(sourcePath) ?? AppContext.BaseDirectory;
+            string dir = outputDirectory ?? (Path.GetDirectoryName(sourcePath) is { Length: > 0 } sourceDir ? sourceDir : AppContext.BaseDirectory);
             Directory.CreateDirectory(dir);
 
             string baseName = Path.GetFileNameWithoutExtension(sourcePath);
@@ -170,7 +170,7 @@ namespace EltaZa.Core.Services
                 var jsonText = File.ReadAllText(sourcePath, System.Text.Encoding.UTF8);
                 // Only a top-level array is read; any other root leaves rows empty and produces an
                 // empty output.
-                var doc = System.Text.Json.JsonDocument.Parse(jsonText);
+                using var doc = System.Text.Json.JsonDocument.Parse(jsonText);
 
                 if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Array)
                 {

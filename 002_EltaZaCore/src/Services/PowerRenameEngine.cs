@@ -112,7 +112,7 @@ public sealed class PowerRenameEngine
 
 			if (CountOnlyDuplicates)
 			{
-				string baseName = finalName.Replace("__COUNTER_TOKEN__", string.Empty) + item.ext;
+				string baseName = finalName.Replace("__COUNTER_TOKEN__", string.Empty, StringComparison.OrdinalIgnoreCase) + item.ext;
 				if (exactMatchCount.GetValueOrDefault(item.proposed + item.ext) > 1)
 				{
 					int counter = counters.GetValueOrDefault(baseName);
@@ -120,14 +120,14 @@ public sealed class PowerRenameEngine
 					int counterValue = CounterStart + counter;
 					string counterStr = counterValue.ToString($"D{Math.Clamp(CounterDigits, 1, 8)}", CultureInfo.InvariantCulture);
 
-					finalName = finalName.Contains("__COUNTER_TOKEN__", StringComparison.Ordinal)
-						? finalName.Replace("__COUNTER_TOKEN__", counterStr)
+					finalName = finalName.Contains("__COUNTER_TOKEN__", StringComparison.OrdinalIgnoreCase)
+						? finalName.Replace("__COUNTER_TOKEN__", counterStr, StringComparison.OrdinalIgnoreCase)
 						: finalName + "_" + counterStr;
 				}
 				else
 				{
 					finalName = Regex.Replace(
-						finalName.Replace("__COUNTER_TOKEN__", string.Empty),
+						finalName.Replace("__COUNTER_TOKEN__", string.Empty, StringComparison.OrdinalIgnoreCase),
 						@"_{2,}", "_").Trim('_', ' ');
 					if (string.IsNullOrEmpty(finalName))
 						finalName = Path.GetFileNameWithoutExtension(item.original);
@@ -152,7 +152,10 @@ public sealed class PowerRenameEngine
 			string prop = Path.Combine(folder, item.ProposedName);
 			if (File.Exists(prop) && !string.Equals(item.SourcePath, prop, StringComparison.OrdinalIgnoreCase)) continue;
 			if (!File.Exists(item.SourcePath)) continue;
-			File.Move(item.SourcePath, prop);
+			// A locked or denied file is skipped like a taken name, so the renames already done
+			// are still recorded for undo.
+			try { File.Move(item.SourcePath, prop); }
+			catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }
 			operations.Add((item.SourcePath, prop));
 		}
 

@@ -49,6 +49,7 @@ public sealed class UpdateReceiverService
                 var r = new UpdateCheckResult(false, CurrentVersionDisplay, CurrentVersionDisplay, "", null,
                     "No Windows release entry in version.json.");
                 LastResult = r;
+                UpdateChecked?.Invoke(r);
                 return r;
             }
 
@@ -93,6 +94,11 @@ public sealed class UpdateReceiverService
             var stagedExe = Path.Combine(exeDir, "EltaZa_update.exe");
             if (stagedExe.Contains('%') || stagedExe.Contains('"') || currentExe.Contains('%') || currentExe.Contains('"'))
                 return (false, "Update path contains characters that cannot be passed to the command shell.");
+
+            // The executable is only taken from the update server that serves version.json.
+            if (!Uri.TryCreate(downloadUrl, UriKind.Absolute, out var downloadUri) ||
+                Uri.Compare(downloadUri, new Uri(ManifestUrl), UriComponents.SchemeAndServer, UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) != 0)
+                return (false, "Update download is not from the update server.");
 
             using var dlClient = new HttpClient { Timeout = TimeSpan.FromMinutes(3) };
             var bytes = await dlClient.GetByteArrayAsync(downloadUrl).ConfigureAwait(false);
