@@ -7,8 +7,8 @@ namespace EltaZa.Core.Physics;
 /// </summary>
 public sealed class ClothSimulation
 {
-    private const int ClothCols = 7;
-    private const int ClothRows = 11;
+    private const int ClothCols = ClothGrid.Cols;
+    private const int ClothRows = ClothGrid.Rows;
 
     public Vector2 Gravity { get; set; }
     public double Damping { get; set; } = 0.985;

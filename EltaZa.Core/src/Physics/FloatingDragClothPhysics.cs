@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Numerics;
-using EltaZa.Core.Physics;
 
 namespace EltaZa.Core.Physics;
 
@@ -22,10 +21,7 @@ public sealed class FloatingDragClothPhysics
     public double ClothHeight => _clothH;
     public IReadOnlyList<Vector2> LocalPoints => _localPoints;
 
-    /// <summary>
-    /// Sized to ClothGrid.VertexCount.
-    /// </summary>
-    readonly Vector2[] _localPoints = new Vector2[77];
+    readonly Vector2[] _localPoints = new Vector2[ClothGrid.VertexCount];
 
     public void Reset(Vector2 pivotScreenDip, double imageWidth, double imageHeight, double timeSeconds)
     {
@@ -45,7 +41,7 @@ public sealed class FloatingDragClothPhysics
         _lastTimeSeconds = timeSeconds;
 
         double dx = _clothW / (ClothGrid.Cols - 1);
-        double dy = _clothH / 10.0;
+        double dy = _clothH / (ClothGrid.Rows - 1);
         // The sheet starts centred under the pivot, its top row 22 below it.
         _cloth.Reset(_clothW, _clothH, (c, r) =>
             new Vector2((float)(pivotScreenDip.X + c * dx - _clothW / 2),
@@ -94,7 +90,7 @@ public sealed class FloatingDragClothPhysics
         var pinY = new Vector2((float)Math.Cos(_theta), (float)(-Math.Sin(_theta)));
         // sa runs from -0.5 to 0.5 across the seven pins, so the pinned edge stays centred on the
         // rotated pivot offset.
-        float sa = col / 6.0f - 0.5f;
+        float sa = col / (float)(ClothGrid.Cols - 1) - 0.5f;
         return pivot + pinX * 22 + pinY * (sa * (float)_clothW);
     }
 

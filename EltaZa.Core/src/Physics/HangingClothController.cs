@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Numerics;
-using EltaZa.Core.Physics;
 
 namespace EltaZa.Core.Physics;
 
@@ -37,10 +36,10 @@ public sealed class HangingClothController
         _width = width;
         _height = height;
 
-        // Columns span the full width across Cols - 1 gaps; rows use height / 10, e.g. 140 high
-        // gives dy = 14.
+        // Columns span the full width across Cols - 1 gaps and rows the full height across Rows - 1,
+        // e.g. 140 high gives dy = 14.
         double dx = width / (ClothGrid.Cols - 1);
-        double dy = height / 10.0;
+        double dy = height / (ClothGrid.Rows - 1);
         double x0 = PadX;
         _pins = new Vector2[ClothGrid.Cols];
         for (int c = 0; c < ClothGrid.Cols; c++)
@@ -115,10 +114,8 @@ public sealed class HangingClothController
         // 10 rows x 6 quads x 6 indices = 360
         var idx = new ushort[(ClothGrid.Rows - 1) * (ClothGrid.Cols - 1) * 6];
         int o = 0;
-        // Loop bounds 10 and 6 equal Rows - 1 and Cols - 1; they must change together with
-        // ClothGrid.
-        for (int r = 0; r < 10; r++)
-            for (int c = 0; c < 6; c++)
+        for (int r = 0; r < ClothGrid.Rows - 1; r++)
+            for (int c = 0; c < ClothGrid.Cols - 1; c++)
             {
                 // Indices fit a ushort because the grid has only 77 vertices.
                 ushort i0 = (ushort)(r * ClothGrid.Cols + c);

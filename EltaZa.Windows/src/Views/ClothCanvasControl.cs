@@ -29,9 +29,9 @@ public sealed class ClothCanvasControl : SKElement
     private const double MinimumWidth = 20;
     private const double MinimumHeight = 20;
 
-    private const int GridW = 7;
-    private const int GridH = 11;
-    private const int TotalGridNodes = GridW * GridH;
+    private const int GridW = ClothGrid.Cols;
+    private const int GridH = ClothGrid.Rows;
+    private const int TotalGridNodes = ClothGrid.VertexCount;
 
     /// <summary>
     /// Shared by all instances; the triangle indices depend only on the fixed grid size.

@@ -21,7 +21,7 @@ public partial class FloatingClothOverlayWindow : Window
     /// </summary>
     private const double OverlayDipSize = 440;
     private readonly DispatcherTimer _timer;
-    private readonly EltaZa.Core.Physics.FloatingDragClothPhysics _physics = new();
+    private readonly FloatingDragClothPhysics _physics = new();
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private SKBitmap? _bitmap;
     private SKBitmap? _surfaceBitmap;
@@ -282,10 +282,10 @@ public partial class FloatingClothOverlayWindow : Window
         }
 
         // Draw rope hook strap over the shoulders with camera-hook style opening.
-        const float strapLift = 220f;
+        const float overlayCentre = (float)(OverlayDipSize / 2);
         // The hook sits at the fixed DIP point (220,220), the centre of the 440 DIP overlay, so it
         // stays on the cursor while the cloth swings.
-        var hookCenter = new SKPoint(strapLift, strapLift);
+        var hookCenter = new SKPoint(overlayCentre, overlayCentre);
         var leftShoulder = pts[0];
         // The shoulders are the two ends of the top row.
         var rightShoulder = pts[ClothGrid.Cols - 1];
