@@ -89,7 +89,7 @@ namespace EltaZa.Core.Services
         /// Default equals RackNeverExpiresMinutes, so the rack starts out with items never
         /// expiring.
         /// </summary>
-        public int RackRetentionMinutes { get; set; } = 11520;
+        public int RackRetentionMinutes { get; set; } = AppSettings.RackNeverExpiresMinutes;
         public string LastExplorerFolderPath { get; set; } = string.Empty;
         public double FileListFontSize { get; set; } = 13.5;
         public List<CustomTriageRule> CustomRules { get; set; } = new();

@@ -47,7 +47,7 @@ public static class L10n
     /// </summary>
     public static string RetentionLabel(int minutes)
     {
-        if (minutes > 10080) return T("Infinite");
+        if (minutes > AppSettings.RackLongestRetentionMinutes) return T("Infinite");
         if (minutes < 60) return $"{minutes} {(minutes == 1 ? T("minute") : T("minutes"))}";
         if (minutes < 1440) { var h = minutes / 60; return $"{h} {(h == 1 ? T("hour") : T("hours"))}"; }
         var d = minutes / 1440; return $"{d} {(d == 1 ? T("day") : T("days"))}";

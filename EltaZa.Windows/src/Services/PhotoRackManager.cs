@@ -357,7 +357,7 @@ public sealed class PhotoRackManager
     {
         var retentionMinutes = AppSettings.Shared.RackRetentionMinutes;
         // Pinned items are never removed here, by age or by count.
-        if (retentionMinutes <= 7 * 24 * 60)
+        if (retentionMinutes <= AppSettings.RackLongestRetentionMinutes)
         {
             var cutoff = DateTimeOffset.UtcNow.AddMinutes(-retentionMinutes);
             for (var i = Items.Count - 1; i >= 0; i--)
