@@ -46,7 +46,7 @@ namespace EltaZa.Core.Services
         /// <summary>
         /// Analyzes the first 3 pages of a PDF.
         /// </summary>
-        public (global::EltaZa.Core.Services.PDFCategory Category, string SuggestedName) AnalyzePdf(string pdfPath)
+        public (PDFCategory Category, string SuggestedName) AnalyzePdf(string pdfPath)
         {
             var combinedText = new System.Text.StringBuilder();
             try
@@ -72,30 +72,30 @@ namespace EltaZa.Core.Services
             catch
             {
                 // Corrupted or locked PDF. Fallback to general organization.
-                return (global::EltaZa.Core.Services.PDFCategory.General, null);
+                return (PDFCategory.General, null);
             }
 
             // Reached with empty text when no page yields text; the fallback then applies unless
             // the file name holds a certificate keyword.
-            return ClassifyExtractedText(combinedText.ToString(), Path.GetFileName(pdfPath), System.DateTime.Now);
+            return ClassifyExtractedText(combinedText.ToString(), Path.GetFileName(pdfPath), DateTime.Now);
         }
 
         /// <summary>
         /// Expects text already lower-cased; the keyword tables are lower-case and matching is
         /// case-sensitive Contains.
         /// </summary>
-        public static (global::EltaZa.Core.Services.PDFCategory Category, string SuggestedName) ClassifyExtractedText(string lowerText, string fileName, System.DateTime now)
+        public static (PDFCategory Category, string SuggestedName) ClassifyExtractedText(string lowerText, string fileName, DateTime now)
         {
-            string todayStr = now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+            string todayStr = now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             string lowerFileName = fileName.ToLowerInvariant();
-            string nameWithoutExt = System.IO.Path.GetFileNameWithoutExtension(fileName);
+            string nameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
 
             // 1. Certificate Detection (placed before invoice to prevent cross-classification)
             if (CertificateKeywords.Any(k => lowerText.Contains(k) || lowerFileName.Contains(k)))
             {
                 // Example: "Attest.pdf" on 2024-03-05 becomes "2024-03-05_Certificate_Attest.pdf".
                 string newName = $"{todayStr}_Certificate_{nameWithoutExt}.pdf";
-                return (global::EltaZa.Core.Services.PDFCategory.Certificate, newName);
+                return (PDFCategory.Certificate, newName);
             }
 
             // 2. Invoice / Receipt Detection
@@ -111,25 +111,25 @@ namespace EltaZa.Core.Services
                 else if (lowerText.Contains("uber")) company = "Uber";
 
                 string newName = $"{todayStr}_{company}_Receipt.pdf";
-                return (global::EltaZa.Core.Services.PDFCategory.Invoice, newName);
+                return (PDFCategory.Invoice, newName);
             }
 
             // 3. Bank Statement Detection
             if (BankKeywords.Any(lowerText.Contains))
             {
                 string newName = $"{todayStr}_Bank_Statement.pdf";
-                return (global::EltaZa.Core.Services.PDFCategory.BankStatement, newName);
+                return (PDFCategory.BankStatement, newName);
             }
 
             // 4. Resume Detection
             if (ResumeKeywords.Any(lowerText.Contains))
             {
                 string newName = $"{todayStr}_Resume.pdf";
-                return (global::EltaZa.Core.Services.PDFCategory.Resume, newName);
+                return (PDFCategory.Resume, newName);
             }
 
             // Fallback
-            return (global::EltaZa.Core.Services.PDFCategory.General, $"{todayStr}_{fileName}");
+            return (PDFCategory.General, $"{todayStr}_{fileName}");
         }
     }
 }

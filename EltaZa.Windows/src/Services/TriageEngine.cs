@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using EltaZa.Core.Models;
 using EltaZa.Core.Services;
-using EltaZa.Windows;
 
 namespace EltaZa.Windows.Services;
 
@@ -352,7 +351,7 @@ continue;
     
       // The timestamp is updated even when nothing was moved, so the next scheduled run waits a
       // full interval.
-      AppSettings.Shared.LastScheduledCleanTimestamp = (double)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+      AppSettings.Shared.LastScheduledCleanTimestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         return movedCount;
     }
 

@@ -487,7 +487,7 @@ public partial class ClothesHangerRackView : UserControl
         {
             try
             {
-                var res = EltaZa.Core.Services.BatchConverterService.Shared.ConvertFile(sourcePath, target.Value, null);
+                var res = BatchConverterService.Shared.ConvertFile(sourcePath, target.Value, null);
                 ScreenshotCopyService.SuppressClipboardCapture(2.0);
                 Clipboard.SetFileDropList(new System.Collections.Specialized.StringCollection { res });
                 ShowTransientFeedback($"Converted to {Path.GetFileName(res)} ✓");
