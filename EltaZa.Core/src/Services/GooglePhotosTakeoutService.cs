@@ -233,7 +233,7 @@ namespace EltaZa.Core.Services
             if (exePath != null)
             {
                 // Single-process argfile generation
-                var sb = new List<string>();
+                var argLines = new List<string>();
                 foreach (var match in validMatches)
                 {
                     // EXIF dates carry no zone, so the UTC instant is written as local time of
@@ -241,40 +241,40 @@ namespace EltaZa.Core.Services
                     DateTime localTime = match.TakenDate.Value.LocalDateTime;
                     string exifDateStr = localTime.ToString("yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture);
 
-                    sb.Add("-overwrite_original");
-                    sb.Add("-P");
-                    sb.Add("-DateTimeOriginal=" + exifDateStr);
-                    sb.Add("-CreateDate=" + exifDateStr);
-                    sb.Add("-ModifyDate=" + exifDateStr);
+                    argLines.Add("-overwrite_original");
+                    argLines.Add("-P");
+                    argLines.Add("-DateTimeOriginal=" + exifDateStr);
+                    argLines.Add("-CreateDate=" + exifDateStr);
+                    argLines.Add("-ModifyDate=" + exifDateStr);
 
                     // Exactly 0,0 is treated as no location and skipped.
                     if (match.Latitude != null && match.Longitude != null && (match.Latitude.Value != 0.0 || match.Longitude.Value != 0.0))
                     {
                         // EXIF stores magnitude and hemisphere separately; -33.9 becomes 33.9 with
                         // ref "S".
-                        sb.Add("-GPSLatitude=" + Math.Abs(match.Latitude.Value).ToString(CultureInfo.InvariantCulture));
-                        sb.Add("-GPSLatitudeRef=" + (match.Latitude.Value >= 0 ? "N" : "S"));
-                        sb.Add("-GPSLongitude=" + Math.Abs(match.Longitude.Value).ToString(CultureInfo.InvariantCulture));
-                        sb.Add("-GPSLongitudeRef=" + (match.Longitude.Value >= 0 ? "E" : "W"));
+                        argLines.Add("-GPSLatitude=" + Math.Abs(match.Latitude.Value).ToString(CultureInfo.InvariantCulture));
+                        argLines.Add("-GPSLatitudeRef=" + (match.Latitude.Value >= 0 ? "N" : "S"));
+                        argLines.Add("-GPSLongitude=" + Math.Abs(match.Longitude.Value).ToString(CultureInfo.InvariantCulture));
+                        argLines.Add("-GPSLongitudeRef=" + (match.Longitude.Value >= 0 ? "E" : "W"));
                     }
 
                     if (!string.IsNullOrEmpty(match.Description))
                     {
                         // The argfile is one argument per line, so a line break would split the
                         // description into a new argument.
-                        sb.Add("-ImageDescription=" + match.Description.Replace('\r', ' ').Replace('\n', ' '));
+                        argLines.Add("-ImageDescription=" + match.Description.Replace('\r', ' ').Replace('\n', ' '));
                     }
 
                     // Each file ends with -execute so its options apply to that file only and do
                     // not carry over to the next.
-                    sb.Add(match.ImagePath);
-                    sb.Add("-execute");
+                    argLines.Add(match.ImagePath);
+                    argLines.Add("-execute");
                 }
 
                 string argFile = Path.Combine(Path.GetTempPath(), $"sorta_exif_batch_{Guid.NewGuid():N}.txt");
                 try
                 {
-                    File.WriteAllLines(argFile, sb, Encoding.UTF8);
+                    File.WriteAllLines(argFile, argLines, Encoding.UTF8);
                     var psi = new ProcessStartInfo
                     {
                         FileName = exePath,

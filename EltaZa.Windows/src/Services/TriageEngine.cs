@@ -219,7 +219,7 @@ string newName = MediaDateExtractor.Shared.ResolveDateName(sourcePath, "Video", 
         {
             if (settings.AutoSortInvoices || settings.AutoSortGeneralPDFs)
             {
-                var (category, extractedTitle) = DocumentClassifier.Shared.AnalyzePdf(sourcePath);
+                var (category, suggestedName) = DocumentClassifier.Shared.AnalyzePdf(sourcePath);
 
                 // Skip if PDF is classified as Invoice but user disabled invoice sorting
                 if (category == PDFCategory.Invoice && !settings.AutoSortInvoices)
@@ -236,9 +236,9 @@ string newName = MediaDateExtractor.Shared.ResolveDateName(sourcePath, "Video", 
                 string docsDir = Path.Combine(KnownFolders.Documents, folderName);
        Directory.CreateDirectory(docsDir);
 
-// A missing extracted title keeps the original file name; the title is used as given, extension
+// A missing suggested name keeps the original file name; the name is used as given, extension
 // included.
-string newName = extractedTitle ?? fileName;
+string newName = suggestedName ?? fileName;
  
      string target = ResolveUniqueTarget(docsDir, newName);
          File.Move(sourcePath, target);
@@ -378,11 +378,11 @@ continue;
 if (!File.Exists(sourcePath)) return null;
      
         string fileName = Path.GetFileName(sourcePath);
-string docsDir = Path.Combine(KnownFolders.Pictures, "Downloaded Images");
-   Directory.CreateDirectory(docsDir);
+string imagesDir = Path.Combine(KnownFolders.Pictures, "Downloaded Images");
+   Directory.CreateDirectory(imagesDir);
 
         string newName = MediaDateExtractor.Shared.ResolveDateName(sourcePath, "Photo", "Photo");
-        string target = ResolveUniqueTarget(docsDir, newName);
+        string target = ResolveUniqueTarget(imagesDir, newName);
         
         try
         {

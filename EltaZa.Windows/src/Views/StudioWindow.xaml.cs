@@ -559,8 +559,8 @@ namespace EltaZa.Windows.Views
             // Classification only previews the result; no files are moved here.
             var results = pdfs.Select(p => 
             {
-                var (cat, keyword) = DocumentClassifier.Shared.AnalyzePdf(p);
-                return $"• {Path.GetFileName(p)} → {cat.DisplayName()} (Documents\\{cat.DestinationFolder()}\\ {keyword})";
+                var (cat, suggestedName) = DocumentClassifier.Shared.AnalyzePdf(p);
+                return $"• {Path.GetFileName(p)} → {cat.DisplayName()} (Documents\\{cat.DestinationFolder()}\\ {suggestedName})";
             });
 
             MessageBox.Show(string.Join("\n", results), "PDF Classification Preview", MessageBoxButton.OK, MessageBoxImage.Information);
