@@ -158,10 +158,10 @@ namespace EltaZa.Core.Services
 
                     if (root.TryGetProperty("geoData", out var geoEl) && geoEl.ValueKind == JsonValueKind.Object)
                     {
-                        if (geoEl.TryGetProperty("latitude", out var latEl) && latEl.TryGetDouble(out double l1))
-                            lat = l1;
-                        if (geoEl.TryGetProperty("longitude", out var lonEl) && lonEl.TryGetDouble(out double l2))
-                            lon = l2;
+                        if (geoEl.TryGetProperty("latitude", out var latEl) && latEl.TryGetDouble(out double latVal))
+                            lat = latVal;
+                        if (geoEl.TryGetProperty("longitude", out var lonEl) && lonEl.TryGetDouble(out double lonVal))
+                            lon = lonVal;
                     }
                 }
                 catch

@@ -171,8 +171,8 @@ public sealed class MetadataModifier
                 if (exifSub.TryGetInt32(ExifDirectoryBase.TagIsoEquivalent, out var isoVal)) iso = isoVal;
                 if (exifSub.TryGetDouble(ExifDirectoryBase.TagExposureTime, out var expVal) && expVal > 0)
                     expTime = expVal >= 1.0 ? $"{expVal:0.0}s" : $"1/{Math.Round(1.0 / expVal)}s";
-                if (exifSub.TryGetDouble(ExifDirectoryBase.TagFNumber, out var fVal2)) fNum = fVal2;
-                if (exifSub.TryGetDouble(ExifDirectoryBase.TagFocalLength, out var fLen2)) fLen = fLen2;
+                if (exifSub.TryGetDouble(ExifDirectoryBase.TagFNumber, out var fNumVal)) fNum = fNumVal;
+                if (exifSub.TryGetDouble(ExifDirectoryBase.TagFocalLength, out var fLenVal)) fLen = fLenVal;
                 if (exifSub.TryGetDateTime(ExifDirectoryBase.TagDateTimeOriginal, out var dtVal)) dtOrig = dtVal;
                 else if (exifSub.TryGetDateTime(ExifDirectoryBase.TagDateTimeDigitized, out var dtVal2)) dtOrig = dtVal2;
             }
